@@ -1,0 +1,39 @@
+using System;
+
+namespace WineFermentationAITool.LibFiles
+{
+    public static class MathUtils
+    {
+        public static Random Rand = new Random();
+        public static double GetRandProbability() { return Rand.NextDouble(); }
+        public static double GetRandGaussianVal(double Mean, double Variance) { return Rand.NextGaussian(Mean, Variance); }
+
+        /// <summary>
+        /// Linear map from [min,max] to [nMin,nMax]; for example Val 0.5 with 0..1 mapped onto
+        /// 0..226 gives 113. The range must not be empty (max == min divides by zero).
+        /// </summary>
+        public static double NormalizeData(double Val, double nMin, double nMax, int min, int max)
+        {
+
+            return (((Val - min) * (nMax - nMin)) / (max - min)) + nMin;
+
+        }
+        /// <summary>
+        /// Inverse of NormalizeData, mapping [outputMinimum,outputMaximum] back onto [min,max].
+        /// </summary>
+        public static double DeNormalizeData(double normalizedVal, int outputMinimum, int outputMaximum, int min, int max)
+        {
+
+            return (((normalizedVal - outputMinimum) * (max - min)) / (outputMaximum - outputMinimum)) + min;
+
+
+        }
+
+        public static void Swap<T>(ref T Left, ref T Right) // Generic Swap Method
+        {
+            T t = Left;
+            Left = Right;
+            Right = t;
+        }
+    }
+}
