@@ -3,7 +3,7 @@ using System;
 
 namespace WineFermentationAITool.LibFiles
 {
-    public static class MathUtils
+    public static partial class MathUtils
     {
         public static Random Rand = new Random();
 

@@ -2,12 +2,8 @@ using System;
 
 namespace WineFermentationAITool.LibFiles
 {
-    public static class MathUtils
+    public static partial class MathUtils
     {
-        public static Random Rand = new Random();
-        public static double GetRandProbability() { return Rand.NextDouble(); }
-        public static double GetRandGaussianVal(double Mean, double Variance) { return Rand.NextGaussian(Mean, Variance); }
-
         /// <summary>
         /// Linear map from [min,max] to [nMin,nMax]; for example Val 0.5 with 0..1 mapped onto
         /// 0..226 gives 113. The range must not be empty (max == min divides by zero).
@@ -27,13 +23,6 @@ namespace WineFermentationAITool.LibFiles
             return (((normalizedVal - outputMinimum) * (max - min)) / (outputMaximum - outputMinimum)) + min;
 
 
-        }
-
-        public static void Swap<T>(ref T Left, ref T Right) // Generic Swap Method
-        {
-            T t = Left;
-            Left = Right;
-            Right = t;
         }
     }
 }

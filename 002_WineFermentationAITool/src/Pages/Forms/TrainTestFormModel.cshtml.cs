@@ -32,9 +32,11 @@ namespace WineFermentationAITool.Pages.Forms
 
         public double Percentage { get; private set; }
 
+        private readonly IWebHostEnvironment WebHostEnvironment;
+
         public TrainTestFormModel(IWebHostEnvironment he)
         {
-           
+            WebHostEnvironment = he;
         }
 
         /// <summary>
@@ -86,7 +88,7 @@ namespace WineFermentationAITool.Pages.Forms
                 min = -1;
                 max = 1;
             }
-            using (ExcelPackage xlPackage = new ExcelPackage(filePath))
+            using (ExcelPackage xlPackage = new ExcelPackage(new FileInfo(filePath)))
             {
                 foreach (var worksheet in xlPackage.Workbook.Worksheets)
                 {
@@ -129,7 +131,7 @@ namespace WineFermentationAITool.Pages.Forms
             NN_Model.DataSets = new List<double[,]>();
 
             //Upload File
-            string FileUpload = GetFilesPath(Path.GetFileName(UploadFiles.FileName));
+            string FileUpload = GetFilesPath(WebHostEnvironment, Path.GetFileName(UploadFiles.FileName));
 
             // Save the file to the path above with FileStream.
             using (var fs = new FileStream(FileUpload, FileMode.Create))
@@ -168,7 +170,7 @@ namespace WineFermentationAITool.Pages.Forms
             string path;
             string fileName = "Results_" + (NN_Model.IsType1 ? "Type1_" : "Type2_") + Convert.ToString(NN_Model.HiddenLayer) + "_" + (NN_Model.IsSigmoid ? "Sigmoid_" : "Tanh_") +
                 Convert.ToString(NN_Model.LearningRate) + "_" + NN_Model.InitType + ".xlsx";
-            string results_D = GetFilesPath(fileName);
+            string results_D = GetFilesPath(WebHostEnvironment, fileName);
             // An existing file is never overwritten: "Results_X.xlsx" becomes "Results_X(1).xlsx",
             // then "(2)", and so on.
             while (System.IO.File.Exists(results_D))
@@ -177,7 +179,7 @@ namespace WineFermentationAITool.Pages.Forms
                 string[] name = fileName.Split('.');
                 path = string.Join(".", name.Take(name.Length - 1));
                 path = path + "(" + Convert.ToString(i) + ").xlsx";
-                results_D = GetFilesPath(path);
+                results_D = GetFilesPath(WebHostEnvironment, path);
 
             }
             HttpContext.Session.SetString("FileResults", results_D);
@@ -195,7 +197,7 @@ namespace WineFermentationAITool.Pages.Forms
                 // Any other action leaves the file name empty and no weights file is read or
                 // written.
                 if (weightAction == "SAVE" || weightAction == "LOAD")
-                    wFileName = GetFilesPath(GA_Model.weightsFileName);
+                    wFileName = GetFilesPath(WebHostEnvironment, GA_Model.weightsFileName);
                 nn.SetGAParams(GA_Model.populationSize, GA_Model.maxEpochs, GA_Model.maxGenerations, GA_Model.pCrossover, GA_Model.pMutation, GA_Model.Beta, GA_Model.isElitist, 
                     NN_Model.IsTrainingSet, NN_Model.DataSets, GA_Model.weightsAction, wFileName);
             }
@@ -204,7 +206,7 @@ namespace WineFermentationAITool.Pages.Forms
                 String wFileName = "";
                 string weightAction = PSO_Model.weightsAction;
                 if (weightAction == "SAVE" || weightAction == "LOAD")
-                    wFileName = GetFilesPath(PSO_Model.weightsFileName);
+                    wFileName = GetFilesPath(WebHostEnvironment, PSO_Model.weightsFileName);
                 nn.SetPSOParams(PSO_Model.numOfParticles, PSO_Model.c1, PSO_Model.c2, PSO_Model.w, PSO_Model.numOfIterations, PSO_Model.maxEpochsPSO, 
                     NN_Model.IsTrainingSet, NN_Model.DataSets, PSO_Model.weightsAction, wFileName); //population, c1, c2, w, maxGenerations, maxEpochsPSO
             }
@@ -227,7 +229,7 @@ namespace WineFermentationAITool.Pages.Forms
             // as GA weights reads no chromosomes.
             if (SaveNNConfig)
             {
-                string FilePath = GetFilesPath(ConfigFileName);
+                string FilePath = GetFilesPath(WebHostEnvironment, ConfigFileName);
 
                 using (StreamWriter saveFile = new StreamWriter(FilePath))
                 {
@@ -247,12 +249,12 @@ namespace WineFermentationAITool.Pages.Forms
         }
 
         /// <summary>
-        /// Names resolve under a fixed Files folder; one that escapes it, such as "..\x", throws
-        /// InvalidOperationException.
+        /// Names resolve under the Files folder of the content root, which is created when missing;
+        /// one that escapes it, such as "../x", throws InvalidOperationException.
         /// </summary>
-        private static string GetFilesPath(string fileName)
+        public static string GetFilesPath(IWebHostEnvironment he, string fileName)
         {
-            string baseDir = Path.GetFullPath(Path.Combine("D:\\Work\\JalreTia\\WineFermentationSite\\", "Files"));
+            string baseDir = Directory.CreateDirectory(Path.Combine(he.ContentRootPath, "Files")).FullName;
             string fullPath = Path.GetFullPath(Path.Combine(baseDir, fileName));
             if (!fullPath.StartsWith(baseDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Invalid file name.");
