@@ -94,12 +94,15 @@ namespace NN_GA
                 OutLayer = new Layer(N3, N2, false);
             }
 
-            // dataSets needs at least one table per flag in isTrainingSet, because the split below
-            // reads the tables by position.
-            DataSets = dataSets;
+            // dataSets, when given, needs at least one table per flag in isTrainingSet, because the
+            // split below reads the tables by position. Without it, ReadDataFile reads and splits.
             IsTrainingSet = new bool[4];
             IsTrainingSet = isTrainingSet;
-            SetTrainingAndTestingSet();
+            if (dataSets != null)
+            {
+                DataSets = dataSets;
+                SetTrainingAndTestingSet();
+            }
         }
         public void SetGAParams(int populationSize, int maxEpochsGA, int maxGenerations, double pCrossover, double pMutation, double Beta,
             bool isElitist, bool[] isTrainingSet, List<double[,]> dataSets)
@@ -177,9 +180,9 @@ namespace NN_GA
         }
 
         /// <summary>
-        /// Appends one table per sheet to DataSets. The training and testing split is built in the
-        /// constructor, so tables read afterwards never enter it. Only FileNotFoundException is
-        /// caught; other errors, such as unparsable cell text, propagate.
+        /// Appends one table per sheet to DataSets, then builds the training and testing split from
+        /// them. Only FileNotFoundException is caught; other errors, such as unparsable cell text,
+        /// propagate.
         /// </summary>
         public void ReadDataFile(string fileNameWithPath)
         {
@@ -211,6 +214,7 @@ namespace NN_GA
                         DataSets.Add(DataSet);
                     }
                 }
+                SetTrainingAndTestingSet();
             }
             catch (FileNotFoundException ex)
             {

@@ -57,6 +57,8 @@ namespace NN_GA
             // Type 1 with 4 inputs, 4 + 6 = 10 hidden neurons, learningEx 5 for a rate of 0.5,
             // sigmoid, random init, and at most 200000 epochs.
             NeuralNetwork network = new NeuralNetwork(true, 6, 5, true, true, 200000, isTrainingSet);
+            // The workbook named by the first argument holds the tables, already scaled to 0..1.
+            network.ReadDataFile(args[0]);
 
             network.Backpropagation();
             network.TestNetwork(Path);
