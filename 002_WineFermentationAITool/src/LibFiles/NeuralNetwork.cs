@@ -406,6 +406,7 @@ namespace WineFermentationAITool.LibFiles
                 Backward();
             }
 
+            TrainingError = error;
             return error;
         }
 
@@ -417,7 +418,7 @@ namespace WineFermentationAITool.LibFiles
         public double[] Predict(double[] inParams)
         {
             var outArray = new double[N3];
-            int oldMin;
+            double oldMin;
             if (IsSigmoidFunction)
                 oldMin = 0;
             else
@@ -495,8 +496,7 @@ namespace WineFermentationAITool.LibFiles
                 }
 
                 ws.Cells[2, 7].Value = LearningRate;
-                // TrainingError is never assigned in this class, so this cell shows its default
-                // value.
+                // TrainingError holds the error of the last training epoch.
                 ws.Cells[2, 8].Value = TrainingError;
                 ws.Cells[2, 9].Value = errorTesting;
 

@@ -197,9 +197,7 @@ namespace WineFermentationAITool.LibFiles
                         c1 * R1 * (Particles[particleNo].PersonalBest.W12[i, j] - Particles[particleNo].Position.W12[i, j]);
                     Particles[particleNo].Velocity.W12[i, j] += 
                         c2 * R2 * (GlobalBest.W12[i, j] - Particles[particleNo].Position.W12[i, j]);
-                    // The position is multiplied by the velocity rather than having the velocity
-                    // added to it.
-                    Particles[particleNo].Position.W12[i, j] *= Particles[particleNo].Velocity.W12[i, j];
+                    Particles[particleNo].Position.W12[i, j] += Particles[particleNo].Velocity.W12[i, j];
                 }
 
                 Particles[particleNo].Velocity.HBias[i] *= w;
@@ -207,7 +205,7 @@ namespace WineFermentationAITool.LibFiles
                     c1 * R1 * (Particles[particleNo].PersonalBest.HBias[i] - Particles[particleNo].Position.HBias[i]);
                 Particles[particleNo].Velocity.HBias[i] += 
                     c2 * R2 * (GlobalBest.HBias[i] - Particles[particleNo].Position.HBias[i]);
-                Particles[particleNo].Position.HBias[i] *= Particles[particleNo].Velocity.HBias[i];
+                Particles[particleNo].Position.HBias[i] += Particles[particleNo].Velocity.HBias[i];
             }
 
             for (int i = 0; i < N3; i++)
@@ -219,7 +217,7 @@ namespace WineFermentationAITool.LibFiles
                         c1 * R1 * (Particles[particleNo].PersonalBest.W23[i, j] - Particles[particleNo].Position.W23[i, j]);
                     Particles[particleNo].Velocity.W23[i, j] += 
                         c2 * R2 * (GlobalBest.W23[i, j] - Particles[particleNo].Position.W23[i, j]);
-                    Particles[particleNo].Position.W23[i, j] *= Particles[particleNo].Velocity.W23[i, j];
+                    Particles[particleNo].Position.W23[i, j] += Particles[particleNo].Velocity.W23[i, j];
                 }
 
                 Particles[particleNo].Velocity.OBias[i] *= w;
@@ -227,7 +225,7 @@ namespace WineFermentationAITool.LibFiles
                     c1 * R1 * (Particles[particleNo].PersonalBest.OBias[i] - Particles[particleNo].Position.OBias[i]);
                 Particles[particleNo].Velocity.OBias[i] += 
                     c2 * R2 * (GlobalBest.OBias[i] - Particles[particleNo].Position.OBias[i]);
-                Particles[particleNo].Position.OBias[i] *= Particles[particleNo].Velocity.OBias[i];
+                Particles[particleNo].Position.OBias[i] += Particles[particleNo].Velocity.OBias[i];
 
             }
 

@@ -75,7 +75,7 @@ namespace WineFermentationAITool.Pages.Forms
 
             ExcelCellAddress startCell, endCell;
             double[,] newDataSet;
-            int min, max;
+            double min, max;
             // Sigmoid outputs lie in 0..1 and tanh outputs in -1..1, so the target range follows
             // the activation.
             if (NN_Model.IsSigmoid)
@@ -102,9 +102,8 @@ namespace WineFermentationAITool.Pages.Forms
                         for (int col = startCell.Column; col <= endCell.Column; col++)
                         {
                             newDataSet[row - 2, col - 1] = Convert.ToDouble(worksheet.Cells[row, col].Text);
-                            // The argument order passes 0 and 226 as the target range and the
-                            // activation bounds as the source range; with sigmoid (0..1) a raw 0.5
-                            // gives 113.
+                            // Scales from the data range 0..226 into the activation range; with
+                            // sigmoid (0..1) a raw 113 gives 0.5.
                             newDataSet[row - 2, col - 1] = MathUtils.NormalizeData(newDataSet[row - 2, col - 1], 0, 226, min, max);
                         }
                     }
