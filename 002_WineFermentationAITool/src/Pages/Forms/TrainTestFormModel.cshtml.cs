@@ -232,11 +232,12 @@ namespace WineFermentationAITool.Pages.Forms
 
                 using (StreamWriter saveFile = new StreamWriter(FilePath))
                 {
+                    Chromosome neuralNetworkConfiguration = nn.GetNeuralNetworkConfiguration();
                     saveFile.WriteLine("IsType1:" + Convert.ToString(NN_Model.IsType1));
-                    saveFile.WriteLine("N2:" + Convert.ToString(NN_Model.HiddenLayer));
+                    // N2 is the hidden layer's size, as in the GA weights file.
+                    saveFile.WriteLine("N2:" + Convert.ToString(neuralNetworkConfiguration.HBias.Length));
                     saveFile.WriteLine("IsSigmoid:" + Convert.ToString(NN_Model.IsSigmoid));
                     saveFile.WriteLine("PopulationSize:" + Convert.ToString(0));
-                    Chromosome neuralNetworkConfiguration = nn.GetNeuralNetworkConfiguration();
                     string chromosomeString = JsonConvert.SerializeObject(neuralNetworkConfiguration);
                     saveFile.WriteLine(chromosomeString);
                 }
