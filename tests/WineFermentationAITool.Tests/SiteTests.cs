@@ -16,13 +16,11 @@ public class SiteTests : IClassFixture<WebApplicationFactory<Program>>
 {
     private static readonly string ContentRoot = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
     private static readonly string FilesDir = Path.Combine(ContentRoot, "Files");
-    private readonly WebApplicationFactory<Program> Factory;
     private readonly HttpClient Client;
 
     public SiteTests(WebApplicationFactory<Program> factory)
     {
-        Factory = factory.WithWebHostBuilder(builder => builder.UseContentRoot(ContentRoot));
-        Client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        Client = factory.WithWebHostBuilder(builder => builder.UseContentRoot(ContentRoot)).CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
     }
 
     /// <summary>
