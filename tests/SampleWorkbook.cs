@@ -5,11 +5,11 @@ using OfficeOpenXml;
 
 /// <summary>
 /// Made-up fermentation runs for the tests, one table per temperature (26, 24, 22, 20 °C): a row
-/// every 12 hours with X, t, T, S0, [CO2, pH,] P and S, raw values in 0..226 divided by scale.
+/// every 12 hours with X, t, T, S0, [CO2, pH,] P and S, raw values in 0..226 divided by scale, plus min.
 /// </summary>
 public static class SampleWorkbook
 {
-    public static List<double[,]> Tables(bool isType1, int sheets = 4, double scale = 1)
+    public static List<double[,]> Tables(bool isType1, int sheets = 4, double scale = 1, double min = 0)
     {
         var tables = new List<double[,]>();
         foreach (int T in new[] { 26, 24, 22, 20 }[..sheets])
@@ -24,7 +24,7 @@ public static class SampleWorkbook
                     row.AddRange(new[] { Math.Round(20 * P / 95, 3), Math.Round(3.6 - 0.3 * P / 95, 3) });
                 row.AddRange(new[] { P, Math.Round(200 - 2.05 * P, 3) });
                 for (int c = 0; c < row.Count; c++)
-                    table[r, c] = row[c] / scale;
+                    table[r, c] = min + row[c] / scale;
             }
             tables.Add(table);
         }

@@ -148,7 +148,7 @@ namespace NN_GA
             }
             else
             {
-                List<Chromosome> Tournament = Population.OrderBy(individual => MathUtils.Rand.Next()).Take(5).ToList();
+                List<Chromosome> Tournament = OrderedPopulation.OrderBy(individual => MathUtils.Rand.Next()).Take(5).ToList();
                 Tournament = Tournament.OrderBy(o => o.Fitness).ToList();
                 Parent1 = new Chromosome(Tournament.First());
                 Parent2 = new Chromosome(Tournament.ElementAt(1));

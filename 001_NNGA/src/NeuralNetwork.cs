@@ -120,7 +120,8 @@ namespace NN_GA
         /// <summary>
         /// Maps every value of every sheet linearly from [oldMin, oldMax] to [newMin, newMax] and
         /// writes all sheets to a new workbook. Mapping 0..226 to 0..1 turns 113 into 0.5. Equal
-        /// oldMin and oldMax divide by zero and give infinities or NaN, not an exception.
+        /// oldMin and oldMax divide by zero and give infinities or NaN, not an exception. Other
+        /// errors, such as a cell that is not a number, are printed and thrown on.
         /// </summary>
         public static void NormalizeDataSet(string fileNameWithPath, double oldMin, double oldMax, double newMin, double newMax)
         {
@@ -172,6 +173,7 @@ namespace NN_GA
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message + ex.Source);
+                throw;
             }
         }
         private double NormalizeData(double val, double oldMin, double oldMax, double newMin, double newMax)
@@ -307,8 +309,9 @@ namespace NN_GA
         }
 
         /// <summary>
-        /// Writes one sheet per table, with a header row and the values from row 2 on. Titles exist
-        /// only for the first four tables; later tables reuse the last title.
+        /// Writes one sheet per table, with a header row and the values from row 2 on. The titles
+        /// go down by two from 26, so a fifth table is written as Data18. An error is printed and
+        /// thrown on.
         /// </summary>
         public static void WriteNormalizedResults(string fileNameWithPath, List<double[,]> dataSets, bool isType1)
         {
@@ -338,6 +341,7 @@ namespace NN_GA
                                 title = "20";
                                 break;
                             default:
+                                title = Convert.ToString(26 - 2 * i);
                                 break;
                         }
 
@@ -377,6 +381,7 @@ namespace NN_GA
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message + ex.Source);
+                throw;
             }
         }
         /// <summary>
@@ -426,7 +431,8 @@ namespace NN_GA
         }
         /// <summary>
         /// Called with a neuron's activated output, not its weighted sum. The sigmoid branch uses
-        /// σ' = σ(1 − σ), so an output of 0.8 gives 0.16.
+        /// σ' = σ(1 − σ), so an output of 0.8 gives 0.16, and the tanh branch 1 − tanh², so 0.5
+        /// gives 0.75.
         /// </summary>
         private double FDerived(double x)
         {
@@ -436,8 +442,7 @@ namespace NN_GA
             }
             else
             {
-                double tmp = F(x);
-                return 1 - Math.Pow(tmp, 2);
+                return 1 - Math.Pow(x, 2);
             }
         }
         /// <summary>
@@ -556,23 +561,25 @@ namespace NN_GA
             return TrainingError;
         }
         /// <summary>
-        /// Scales raw inputs from 0..226 to 0..1 and writes them back into inParams, so the
-        /// caller's array changes. Outputs are mapped back to 0..226, so 0.25 becomes 56.5.
-        /// inParams needs at least N1 entries.
+        /// Scales raw inputs from 0..226 into the activation range, as TestNetwork does, and writes
+        /// them back into inParams, so the caller's array changes. Outputs are mapped back to
+        /// 0..226, so 0.25 under sigmoid becomes 56.5. inParams needs at least N1 entries.
         /// </summary>
         public double[] Predict(double[] inParams)
         {
             double[] ans = new double[N3];
+            int isSigmoidFunction;
+            if (IsSigmoidFunction) isSigmoidFunction = 0; else isSigmoidFunction = -1;
             for (int i = 0; i < N1; i++)
             {
-                inParams[i] = NormalizeData(inParams[i], 0, 226, 0, 1);
+                inParams[i] = NormalizeData(inParams[i], 0, 226, isSigmoidFunction, 1);
                 InLayer.Neurons[i].Out = inParams[i];
             }
             Forward();
             for (int i = 0; i < N3; i++)
             {
                 ans[i] = OutLayer.Neurons[i].Out;
-                ans[i] = NormalizeData(ans[i], 0, 1, 0, 226);
+                ans[i] = NormalizeData(ans[i], isSigmoidFunction, 1, 0, 226);
             }
             return ans;
         }
@@ -589,9 +596,9 @@ namespace NN_GA
             using (ExcelPackage package = new ExcelPackage(excelFile))
             {
                 MyWorksheet = package.Workbook.Worksheets.Add(Worksheet);
-                MyWorksheet.Cells[1, 1].Value = "Learning Rate";
-                MyWorksheet.Cells[1, 2].Value = "Training error";
-                MyWorksheet.Cells[1, 3].Value = "Testing error";
+                MyWorksheet.Cells[1, 10].Value = "Learning Rate";
+                MyWorksheet.Cells[1, 11].Value = "Training error";
+                MyWorksheet.Cells[1, 12].Value = "Testing error";
                 // The summary row follows the rate: LearningEx 1, 3, 5, 7 and 9 write to rows 2 to
                 // 6, in columns 10 to 12.
                 switch (LearningEx)

@@ -109,9 +109,39 @@ public class NeuralNetworkTests
     }
 
     [Fact]
-    public void PredictMapsRawValuesThroughTheNetworkAndATakenOverNetworkPredictsTheSame()
+    public void TournamentDrawsItsParentsFromThePopulationAsItEvolves()
     {
-        var network = new NeuralNetwork(true, 6, 5, true, true, 50, new[] { true, false, true }, SampleWorkbook.Tables(true, 3, 226));
+        var ga = new GA(2, 1, 1, 0.5, 0.1, 0.5, false, 4, 6, 2, 0.5, true, true, new[] { true, false, true }, SampleWorkbook.Tables(true, 3, 226));
+        var evolved = new Chromosome(4, 6, 2);
+        Set(ga, "Population", new List<Chromosome> { new Chromosome(4, 6, 2), new Chromosome(4, 6, 2) });
+        Set(ga, "OrderedPopulation", new List<Chromosome> { evolved, new Chromosome(4, 6, 2) { Fitness = 1 } });
+
+        typeof(GA).GetMethod("SelectParents", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ga, null);
+
+        var parent = (Chromosome)typeof(GA).GetField("Parent1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ga);
+        Assert.Equal(evolved.W12, parent.W12);
+    }
+
+    private static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
+    [Fact]
+    public void DerivativesTakeTheActivatedOutput()
+    {
+        MethodInfo derived = typeof(NeuralNetwork).GetMethod("FDerived", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        Assert.Equal(0.25, derived.Invoke(new NeuralNetwork(true, 2, 5, true), new object[] { 0.5 }));
+        Assert.Equal(0.75, derived.Invoke(new NeuralNetwork(true, 2, 5, false), new object[] { 0.5 }));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void PredictMapsRawValuesThroughTheNetworkAndATakenOverNetworkPredictsTheSame(bool isSigmoid)
+    {
+        // The tables are scaled into the activation range: 0..1 for sigmoid, -1..1 for tanh.
+        var tables = isSigmoid ? SampleWorkbook.Tables(true, 3, 226) : SampleWorkbook.Tables(true, 3, 113, -1);
+        var network = new NeuralNetwork(true, 6, 5, isSigmoid, true, 50, new[] { true, false, true }, tables);
         network.Backpropagation();
         network.TestNetwork(Path.Combine(Dir, "results.xlsx"));
         double[,] rows = ResultRows(Path.Combine(Dir, "results.xlsx"), "PredictionResults_N1+6_True");
@@ -122,7 +152,7 @@ public class NeuralNetworkTests
         Assert.Equal(rows[5, 1], predicted[0], 9);
         Assert.Equal(rows[5, 3], predicted[1], 9);
 
-        var other = new NeuralNetwork(true, 6, 5, true, true);
+        var other = new NeuralNetwork(true, 6, 5, isSigmoid, true);
         other.SetNetwork(network);
         Assert.Equal(predicted, other.Predict(new[] { raw[5, 0], raw[5, 1], raw[5, 2], raw[5, 3] }));
     }
