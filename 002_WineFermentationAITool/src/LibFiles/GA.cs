@@ -130,16 +130,19 @@ namespace WineFermentationAITool.LibFiles
         /// </summary>
         public void getIndividualsFitness(Chromosome Individual)
         {
-            SetWeights(Individual);
-            int j = 0;
-            // Every individual shares the one GANeuralNetwork, so parallel calls overwrite each
-            // other's weights.
-            while (j++ < MaxEpochsGA)
+            // Every individual shares the one GANeuralNetwork, so parallel calls take turns on it
+            // and on IndividualsFitness.
+            lock (GANeuralNetwork)
             {
-                Individual.Fitness = GANeuralNetwork.Backpropagation();
-            }
+                SetWeights(Individual);
+                int j = 0;
+                while (j++ < MaxEpochsGA)
+                {
+                    Individual.Fitness = GANeuralNetwork.Backpropagation();
+                }
 
-            IndividualsFitness.Add(Individual);
+                IndividualsFitness.Add(Individual);
+            }
         }
 
         private void EvaluateIndividuals()
@@ -168,8 +171,7 @@ namespace WineFermentationAITool.LibFiles
             tasks.Clear();
 
             OrderedPopulation = new List<Chromosome>();
-            // The ordered list is built from IndividualsFitness, which is filled from several
-            // threads through List.Add.
+            // The ordered list is built from IndividualsFitness, which the tasks fill in turn.
             OrderedPopulation = IndividualsFitness.OrderBy(o => o.Fitness).ToList();
         }
 
@@ -184,9 +186,9 @@ namespace WineFermentationAITool.LibFiles
             }
             else
             {
-                // Tournament selection: five random members and the best two of them. Population
-                // is unsorted here, but its Fitness values are set.
-                List<Chromosome> NewList = Population.OrderBy(individual => MathUtils.Rand.Next()).Take(5).ToList();
+                // Tournament selection: five random members of the population as it has evolved,
+                // and the best two of them.
+                List<Chromosome> NewList = OrderedPopulation.OrderBy(individual => MathUtils.Rand.Next()).Take(5).ToList();
                 NewList = NewList.OrderBy(o => o.Fitness).ToList();
                 Parent1 = new Chromosome(NewList.First());
                 Parent2 = new Chromosome(NewList.ElementAt(1));
@@ -298,10 +300,8 @@ namespace WineFermentationAITool.LibFiles
 
         private void EvaluateOffsprings()
         {
+            // Each offspring trains from its own weights, one after the other.
             SetWeights(Offspring1);
-            // The second SetWeights overwrites the first, so the network trains from Offspring2's
-            // weights alone.
-            SetWeights(Offspring2);
 
             Offspring1.Fitness = double.MaxValue;
             Offspring2.Fitness = double.MaxValue;
@@ -310,6 +310,12 @@ namespace WineFermentationAITool.LibFiles
             while (j++ < MaxEpochsGA)
             {
                 Offspring1.Fitness = GANeuralNetwork.Backpropagation();
+            }
+
+            SetWeights(Offspring2);
+            j = 0;
+            while (j++ < MaxEpochsGA)
+            {
                 Offspring2.Fitness = GANeuralNetwork.Backpropagation();
             }
 

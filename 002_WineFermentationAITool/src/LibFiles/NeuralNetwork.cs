@@ -103,12 +103,13 @@ namespace WineFermentationAITool.LibFiles
             }
 
             DataSets = new List<double[,]>();
-            // The list built on the line before is replaced by the caller's reference, so dataSets
-            // must not be null when isTrainingSet is given.
+            // The list built on the line before is replaced by the caller's reference. Without
+            // data sets, the network has no training and testing split.
             DataSets = dataSets;
             IsTrainingSet = isTrainingSet;
 
-            SetTrainingAndTestingSet();
+            if (dataSets != null)
+                SetTrainingAndTestingSet();
         }
 
         public void SetGAParams(int populationSize, int maxEpochsGA, int maxGenerations, double pCrossover,
@@ -282,8 +283,8 @@ namespace WineFermentationAITool.LibFiles
         }
 
         /// <summary>
-        /// The sigmoid branch expects an activation output, since x(1 - x) is the derivative
-        /// written in terms of the output. The tanh branch applies F to its argument again.
+        /// Both branches expect an activation output: x(1 - x) and 1 - x^2 are the sigmoid and tanh
+        /// derivatives written in terms of the output.
         /// </summary>
         private double FDerived(double x)
         {
@@ -291,8 +292,7 @@ namespace WineFermentationAITool.LibFiles
                 return x * (1 - x);
             else
             {
-                var tanh = F(x);
-                return 1 - Math.Pow(tanh, 2);
+                return 1 - Math.Pow(x, 2);
             }
         }
 

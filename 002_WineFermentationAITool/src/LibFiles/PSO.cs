@@ -58,25 +58,29 @@ namespace WineFermentationAITool.LibFiles
         /// <summary>
         /// Trains a copy of the particle's weights with backpropagation, and uses the last epoch's
         /// error as fitness, where lower is better. Called from parallel tasks that share one
-        /// network and the best fields.
+        /// network and the best fields, so they take turns. The bests are copies of the position,
+        /// with its fitness, so later moves leave them as they were.
         /// </summary>
         public void GetParticleFitness(Particle particle)
         {
-            SetWeights(particle);
-            int i = 0;
+            lock (PSONeuralNetwork)
+            {
+                SetWeights(particle);
+                int i = 0;
 
-            while (i++ < MaxEpochsPSO)
-                particle.Fitness = PSONeuralNetwork.Backpropagation();
+                while (i++ < MaxEpochsPSO)
+                    particle.Fitness = PSONeuralNetwork.Backpropagation();
 
-            if (particle.Fitness < particle.PersonalBest.Fitness)
-                particle.PersonalBest = particle.Position;
+                if (particle.Fitness < particle.PersonalBest.Fitness)
+                    particle.PersonalBest = new Chromosome(particle.Position) { Fitness = particle.Fitness };
 
-            if (particle.Fitness < GlobalBest.Fitness)
-                GlobalBest = particle.Position;
+                if (particle.Fitness < GlobalBest.Fitness)
+                    GlobalBest = new Chromosome(particle.Position) { Fitness = particle.Fitness };
 
-            // ParticlesFitness becomes the particle list for the next iteration, so each particle
-            // must be added here exactly once.
-            ParticlesFitness.Add(particle);
+                // ParticlesFitness becomes the particle list for the next iteration, so each
+                // particle must be added here exactly once.
+                ParticlesFitness.Add(particle);
+            }
         }
 
         public PSO(int numOfParticles, double c1, double c2, double w, int numOfIterations, int maxEpochsPSO,
@@ -119,8 +123,8 @@ namespace WineFermentationAITool.LibFiles
                     {
                         var s = sr.ReadLine();
                         var chromosome = s == null ? new Chromosome() : JsonConvert.DeserializeObject<Chromosome>(s);
-                        // N2 here is the constructor argument, not the value loaded from the file.
-                        Particle p = new Particle(N1, N2, N3);
+                        // The particle takes the hidden size loaded from the file.
+                        Particle p = new Particle(N1, this.N2, N3);
                         p.Position = new Chromosome(chromosome);
                         Particles.Add(p);
                     }
@@ -152,8 +156,9 @@ namespace WineFermentationAITool.LibFiles
                 }
             }
 
-            // The evaluation network trains with ten times the learning rate.
-            PSONeuralNetwork = new NeuralNetwork(isType1, N2 - N1, learningRate * 10, isSigmoidFunction, "xavier",
+            // The evaluation network trains with ten times the learning rate, and takes the type,
+            // hidden size and activation that a loaded file holds.
+            PSONeuralNetwork = new NeuralNetwork(IsType1, this.N2 - N1, learningRate * 10, IsSigmoid, "xavier",
                 maxEpochsPSO, isTrainingSet, dataSets);
 
             int taskCounter = 0;

@@ -14,8 +14,9 @@ namespace WineFermentationAITool.LibFiles
         public Particle(int N1, int N2, int N3)
         {
             Position = new Chromosome(N1, N2, N3);
-            // The personal best starts as a copy of the starting position.
-            PersonalBest = new Chromosome(Position);
+            // The personal best starts as a copy of the starting position, with no fitness yet, so
+            // the first evaluation replaces it.
+            PersonalBest = new Chromosome(Position) { Fitness = double.MaxValue };
             Velocity = new Chromosome(N1, N2, N3);
         }
     }
