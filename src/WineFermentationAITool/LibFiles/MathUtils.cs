@@ -4,6 +4,23 @@ namespace WineFermentationAITool.LibFiles
 {
     public static partial class MathUtils
     {
+        public static void Swap<T>(ref T lhs, ref T rhs)
+        {
+            T temp;
+            temp = lhs;
+            lhs = rhs;
+            rhs = temp;
+        }
+
+        /// <summary>
+        /// Linear rescale from [oldMin, oldMax] to [newMin, newMax]; oldMax must differ from
+        /// oldMin. For example, 0.5 in [0, 1] maps to 113 in [0, 226].
+        /// </summary>
+        public static double NormalizeData(double val, double oldMin, double oldMax, double newMin, double newMax)
+        {
+            return newMin + (val - oldMin) * (newMax - newMin) / (oldMax - oldMin);
+        }
+
         /// <summary>
         /// Linear map from [min,max] to [nMin,nMax]; for example Val 0.5 with 0..1 mapped onto
         /// 0..226 gives 113. The range must not be empty (max == min divides by zero).
