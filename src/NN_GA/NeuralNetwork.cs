@@ -51,11 +51,11 @@ namespace NN_GA
             IsType1 = isType1;
             if (IsType1)
             {
-                N1 = 4;
+                N1 = Constants.cInLayer;
             }
             else N1 = 6;
             N2 = N1 + n;
-            N3 = 2;
+            N3 = Constants.cOutLayer;
             Expected = new double[N3];
             LearningEx = learningEx;
             MaxEpochs = maxEpochs;
@@ -572,14 +572,14 @@ namespace NN_GA
             if (IsSigmoidFunction) isSigmoidFunction = 0; else isSigmoidFunction = -1;
             for (int i = 0; i < N1; i++)
             {
-                inParams[i] = NormalizeData(inParams[i], 0, 226, isSigmoidFunction, 1);
+                inParams[i] = NormalizeData(inParams[i], Constants.cMinDataValue, Constants.cMaxDataValue, isSigmoidFunction, 1);
                 InLayer.Neurons[i].Out = inParams[i];
             }
             Forward();
             for (int i = 0; i < N3; i++)
             {
                 ans[i] = OutLayer.Neurons[i].Out;
-                ans[i] = NormalizeData(ans[i], isSigmoidFunction, 1, 0, 226);
+                ans[i] = NormalizeData(ans[i], isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
             }
             return ans;
         }
@@ -637,11 +637,11 @@ namespace NN_GA
                     Forward();
                     error += CheckError();
                     // Input 1 is the time column, rounded to whole hours.
-                    MyWorksheet.Cells[i + 2, 1].Value = Math.Round(NormalizeData(InLayer.Neurons[1].Out, isSigmoidFunction, 1, 0, 226));
-                    MyWorksheet.Cells[i + 2, 2].Value = NormalizeData(OutLayer.Neurons[0].Out, isSigmoidFunction, 1, 0, 226);
-                    MyWorksheet.Cells[i + 2, 3].Value = NormalizeData(Expected[0], isSigmoidFunction, 1, 0, 226);
-                    MyWorksheet.Cells[i + 2, 4].Value = NormalizeData(OutLayer.Neurons[1].Out, isSigmoidFunction, 1, 0, 226);
-                    MyWorksheet.Cells[i + 2, 5].Value = NormalizeData(Expected[1], isSigmoidFunction, 1, 0, 226);
+                    MyWorksheet.Cells[i + 2, 1].Value = Math.Round(NormalizeData(InLayer.Neurons[1].Out, isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue));
+                    MyWorksheet.Cells[i + 2, 2].Value = NormalizeData(OutLayer.Neurons[0].Out, isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 3].Value = NormalizeData(Expected[0], isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 4].Value = NormalizeData(OutLayer.Neurons[1].Out, isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 5].Value = NormalizeData(Expected[1], isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
                 }
                 MyWorksheet.Cells[row, 10].Value = LearningRate;
                 MyWorksheet.Cells[row, 11].Value = TrainingError;

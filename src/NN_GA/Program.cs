@@ -35,10 +35,6 @@ namespace NN_GA
         public const int cOutLayer = 2;
         public const int cMaxIterations = 2000000;
         public const int cError = -1;
-        /// <summary>
-        /// This is the same 0..226 range written as literals in Predict and TestNetwork, so change
-        /// them together.
-        /// </summary>
         public const double cMaxDataValue = 226;
         public const double cMinDataValue = 0;
 

@@ -55,13 +55,13 @@ namespace WineFermentationAITool.LibFiles
             InitializePopulation(weightsAction, wFileName);
             // The evaluation network gets N2-N1 as its hidden size and ten times the learning
             // rate.
-            GANeuralNetwork = new NeuralNetwork(IsType1, this.N2 - this.N1, learningRate*10, IsSigmoid, "xavier", MaxEpochsGA, isTrainingSet, dataSets);
+            GANeuralNetwork = new NeuralNetwork(IsType1, this.N2 - this.N1, learningRate*10, IsSigmoid, Constants.XAVIER, MaxEpochsGA, isTrainingSet, dataSets);
         }
 
         private void InitializePopulation(string weightsAction, string wFileName)
         {
             Population = new List<Chromosome>();
-            if (weightsAction == "LOAD")
+            if (weightsAction == Constants.LOAD)
             {
                 using (StreamReader saveFile = new StreamReader(wFileName))
                 {
@@ -87,7 +87,7 @@ namespace WineFermentationAITool.LibFiles
                     Chromosome chromosome = new Chromosome(N1, N2, N3);
                     Population.Add(chromosome);
                 }
-            if(weightsAction == "SAVE")
+            if(weightsAction == Constants.SAVE)
             {
                 using (StreamWriter saveFile = new StreamWriter(wFileName))
                 {
@@ -152,7 +152,7 @@ namespace WineFermentationAITool.LibFiles
             foreach (Chromosome Individual in Population)
             {
                 // Tasks run in batches of eight, each batch awaited before the next one starts.
-                if (i == 8)
+                if (i == Constants.MAX_NUM_OF_THREADS)
                 {
 
                     Task.WaitAll(tasks.ToArray());

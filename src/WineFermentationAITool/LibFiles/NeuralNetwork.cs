@@ -48,7 +48,7 @@ namespace WineFermentationAITool.LibFiles
             // sets must match this flag.
             if (IsType1)
             {
-                N1 = 4;
+                N1 = Constants.cInLayer;
             }
             else
             {
@@ -56,7 +56,7 @@ namespace WineFermentationAITool.LibFiles
             }
 
             this.N2 = N2;
-            N3 = 2;
+            N3 = Constants.cOutLayer;
             IsSigmoidFunction = isSigmoidFunction;
             
             InLayer = new Layer(N1, 1, true);
@@ -76,7 +76,7 @@ namespace WineFermentationAITool.LibFiles
 
             if (IsType1)
             {
-                N1 = 4;
+                N1 = Constants.cInLayer;
             }
             else
             {
@@ -86,7 +86,7 @@ namespace WineFermentationAITool.LibFiles
             // n is the extra width over the input layer. The spreadsheet sheet name reports N2 -
             // N1 to recover it.
             N2 = N1 + n;
-            N3 = 2;
+            N3 = Constants.cOutLayer;
             Expected = new double[N3];
 
             LearningRate = learningRate;
@@ -96,7 +96,7 @@ namespace WineFermentationAITool.LibFiles
 
             InLayer = new Layer(N1, 1, true);
 
-            if (initializationType == "xavier")
+            if (initializationType == Constants.XAVIER)
             {
                 HidLayer = new Layer(N2, N1, false);
                 OutLayer = new Layer(N3, N2, false);
@@ -124,7 +124,7 @@ namespace WineFermentationAITool.LibFiles
 
             // A loaded weights file can override the type, hidden size and activation. N1 is not
             // reloaded, so the file must match the type this network was built with.
-            if (weightsAction == "LOAD")
+            if (weightsAction == Constants.LOAD)
             {
                 IsType1 = MyGA.IsType1;
                 N2 = MyGA.N2;
@@ -142,7 +142,7 @@ namespace WineFermentationAITool.LibFiles
                 IsSigmoidFunction, IsType1, isTrainingSet, dataSets, weightsAction, wFileName);
             var c = MyPSO.PSOOptimization();
 
-            if (weightsAction == "LOAD")
+            if (weightsAction == Constants.LOAD)
             {
                 IsType1 = MyPSO.IsType1;
                 N2 = MyPSO.N2;

@@ -110,7 +110,7 @@ namespace WineFermentationAITool.LibFiles
 
             // The saved file layout is four "key:value" header lines, then one JSON position per
             // line. Missing lines load as default chromosomes.
-            if (weightsAction == "LOAD")
+            if (weightsAction == Constants.LOAD)
             {
                 using (var sr = new StreamReader(wFileName))
                 {
@@ -139,7 +139,7 @@ namespace WineFermentationAITool.LibFiles
                 }
             }
 
-            if (weightsAction == "SAVE")
+            if (weightsAction == Constants.SAVE)
             {
                 using (var sw = new StreamWriter(wFileName))
                 {
@@ -158,7 +158,7 @@ namespace WineFermentationAITool.LibFiles
 
             // The evaluation network trains with ten times the learning rate, and takes the type,
             // hidden size and activation that a loaded file holds.
-            PSONeuralNetwork = new NeuralNetwork(IsType1, this.N2 - N1, learningRate * 10, IsSigmoid, "xavier",
+            PSONeuralNetwork = new NeuralNetwork(IsType1, this.N2 - N1, learningRate * 10, IsSigmoid, Constants.XAVIER,
                 maxEpochsPSO, isTrainingSet, dataSets);
 
             int taskCounter = 0;

@@ -56,7 +56,7 @@ namespace WineFermentationAITool.Pages.Forms
             // Null arrays are filled in so the view can index the flags and list the data sets
             // without null checks.
             if (NN_Model.IsTrainingSet == null)
-                NN_Model.IsTrainingSet = new bool[4];
+                NN_Model.IsTrainingSet = new bool[Constants.cNumOfDataSets];
             if (NN_Model.DataSets == null)
                 NN_Model.DataSets = new List<double[,]>();
 
@@ -104,7 +104,7 @@ namespace WineFermentationAITool.Pages.Forms
                             newDataSet[row - 2, col - 1] = Convert.ToDouble(worksheet.Cells[row, col].Text);
                             // Scales from the data range 0..226 into the activation range; with
                             // sigmoid (0..1) a raw 113 gives 0.5.
-                            newDataSet[row - 2, col - 1] = MathUtils.NormalizeData(newDataSet[row - 2, col - 1], 0, 226, min, max);
+                            newDataSet[row - 2, col - 1] = MathUtils.NormalizeData(newDataSet[row - 2, col - 1], Constants.cMinDataValue, Constants.cMaxDataValue, min, max);
                         }
                     }
                     NN_Model.DataSets.Add(newDataSet);
@@ -189,22 +189,22 @@ namespace WineFermentationAITool.Pages.Forms
 
             // GA_Model or PSO_Model is null when its session key is missing, and the matching
             // branch then throws.
-            if (NN_Model.InitType == "ga")
+            if (NN_Model.InitType == Constants.GA)
             {
                 String wFileName = "";
                 string weightAction = GA_Model.weightsAction;
                 // Any other action leaves the file name empty and no weights file is read or
                 // written.
-                if (weightAction == "SAVE" || weightAction == "LOAD")
+                if (weightAction == Constants.SAVE || weightAction == Constants.LOAD)
                     wFileName = GetFilesPath(WebHostEnvironment, GA_Model.weightsFileName);
                 nn.SetGAParams(GA_Model.populationSize, GA_Model.maxEpochs, GA_Model.maxGenerations, GA_Model.pCrossover, GA_Model.pMutation, GA_Model.Beta, GA_Model.isElitist, 
                     NN_Model.IsTrainingSet, NN_Model.DataSets, GA_Model.weightsAction, wFileName);
             }
-            else if (NN_Model.InitType == "pso")
+            else if (NN_Model.InitType == Constants.PSO)
             {
                 String wFileName = "";
                 string weightAction = PSO_Model.weightsAction;
-                if (weightAction == "SAVE" || weightAction == "LOAD")
+                if (weightAction == Constants.SAVE || weightAction == Constants.LOAD)
                     wFileName = GetFilesPath(WebHostEnvironment, PSO_Model.weightsFileName);
                 nn.SetPSOParams(PSO_Model.numOfParticles, PSO_Model.c1, PSO_Model.c2, PSO_Model.w, PSO_Model.numOfIterations, PSO_Model.maxEpochsPSO, 
                     NN_Model.IsTrainingSet, NN_Model.DataSets, PSO_Model.weightsAction, wFileName); //population, c1, c2, w, maxGenerations, maxEpochsPSO
@@ -275,11 +275,11 @@ namespace WineFermentationAITool.Pages.Forms
             NN_Modelo.DataSets = NN_Model.DataSets;
 
             HttpContext.Session.SetString("NN_Model", JsonConvert.SerializeObject(NN_Modelo));
-            if (NN_Modelo.InitType == "xavier")
+            if (NN_Modelo.InitType == Constants.XAVIER)
                 return RedirectToPage("/Forms/NeuralNetworkForm");
-            else if (NN_Modelo.InitType == "ga")
+            else if (NN_Modelo.InitType == Constants.GA)
                 return RedirectToPage("/Forms/GeneticAlgorithmForm");
-            else if (NN_Modelo.InitType == "pso")
+            else if (NN_Modelo.InitType == Constants.PSO)
                 return RedirectToPage("/Forms/ParticleSwarmOptimizationForm");
             else
                 return RedirectToPage("");
