@@ -40,22 +40,21 @@ namespace NN_GA
             Fitness = 0;
 
             // Gaussian spread is sqrt(2/(fan-in+1)); with N1 = 4 that is sqrt(0.4), about 0.63.
-            // The value named variance is passed as the spread argument.
-            double mean = 0, variance = Math.Sqrt(2.0 / (N1 + 1));
+            double mean = 0, stdDev = Math.Sqrt(2.0 / (N1 + 1));
             for (int i = 0; i < N2; i++)
             {
                 for (int j = 0; j < N1; j++)
-                    W12[i, j] = MathUtils.GetRandGaussianVal(mean, variance);
+                    W12[i, j] = MathUtils.GetRandGaussianVal(mean, stdDev);
 
                 
                 HBias[i] = 0;
             }
 
-            variance = Math.Sqrt(2.0 / (N2 + 1));
+            stdDev = Math.Sqrt(2.0 / (N2 + 1));
             for (int i = 0; i < N3; i++)
             {
                 for (int j = 0; j < N2; j++)
-                    W23[i, j] = MathUtils.GetRandGaussianVal(mean, variance);
+                    W23[i, j] = MathUtils.GetRandGaussianVal(mean, stdDev);
 
                 
                 OBias[i] = 0;

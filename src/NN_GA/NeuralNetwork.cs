@@ -235,18 +235,18 @@ namespace NN_GA
             int k = 0;
             int l = 0;
 
-            int trainingCubes = 0;
-            int testingCubes = 0;
+            int trainingSetRowsNum = 0;
+            int testingSetRowsNum = 0;
             int numOfColumns = 0;
             foreach (bool isSetTraining in IsTrainingSet)
             {
                 if (isSetTraining)
                 {
-                    trainingCubes += DataSets.ElementAt(i).GetLength(0);
+                    trainingSetRowsNum += DataSets.ElementAt(i).GetLength(0);
                 }
                 else
                 {
-                    testingCubes += DataSets.ElementAt(i).GetLength(0);
+                    testingSetRowsNum += DataSets.ElementAt(i).GetLength(0);
                 }
                 if (i == 0)
                 {
@@ -255,8 +255,8 @@ namespace NN_GA
                 i++;
             }
 
-            TrainingSet = new double[trainingCubes, numOfColumns];
-            TestingSet = new double[testingCubes, numOfColumns];
+            TrainingSet = new double[trainingSetRowsNum, numOfColumns];
+            TestingSet = new double[testingSetRowsNum, numOfColumns];
 
             i = 0;
             foreach (bool isSetTraining in IsTrainingSet)
@@ -568,18 +568,18 @@ namespace NN_GA
         public double[] Predict(double[] inParams)
         {
             double[] ans = new double[N3];
-            int isSigmoidFunction;
-            if (IsSigmoidFunction) isSigmoidFunction = 0; else isSigmoidFunction = -1;
+            int activationMin;
+            if (IsSigmoidFunction) activationMin = 0; else activationMin = -1;
             for (int i = 0; i < N1; i++)
             {
-                inParams[i] = NormalizeData(inParams[i], Constants.cMinDataValue, Constants.cMaxDataValue, isSigmoidFunction, 1);
+                inParams[i] = NormalizeData(inParams[i], Constants.cMinDataValue, Constants.cMaxDataValue, activationMin, 1);
                 InLayer.Neurons[i].Out = inParams[i];
             }
             Forward();
             for (int i = 0; i < N3; i++)
             {
                 ans[i] = OutLayer.Neurons[i].Out;
-                ans[i] = NormalizeData(ans[i], isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                ans[i] = NormalizeData(ans[i], activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
             }
             return ans;
         }
@@ -592,10 +592,10 @@ namespace NN_GA
             int row = 1;
             // For n = 6 and type 1 the sheet is named "PredictionResults_N1+6_True". Adding it to
             // a workbook that already has a sheet by that name throws.
-            string Worksheet = "PredictionResults_N1+" + Convert.ToString(N2 - N1) + "_" + Convert.ToString(IsType1);
+            string excelSheetName = "PredictionResults_N1+" + Convert.ToString(N2 - N1) + "_" + Convert.ToString(IsType1);
             using (ExcelPackage package = new ExcelPackage(excelFile))
             {
-                MyWorksheet = package.Workbook.Worksheets.Add(Worksheet);
+                MyWorksheet = package.Workbook.Worksheets.Add(excelSheetName);
                 MyWorksheet.Cells[1, 10].Value = "Learning Rate";
                 MyWorksheet.Cells[1, 11].Value = "Training error";
                 MyWorksheet.Cells[1, 12].Value = "Testing error";
@@ -626,22 +626,22 @@ namespace NN_GA
                 MyWorksheet.Cells[1, 3].Value = "Expected Alcohol Concentration";
                 MyWorksheet.Cells[1, 4].Value = "Predicted Substrate";
                 MyWorksheet.Cells[1, 5].Value = "Expected Substrate";
-                int isSigmoidFunction;
+                int activationMin;
                 // This is the lower bound of the activation range: sigmoid spans 0..1 and tanh
                 // spans −1..1. Values map from that range to 0..226, so 0.5 under sigmoid and 0
                 // under tanh both give 113.
-                if (IsSigmoidFunction) isSigmoidFunction = 0; else isSigmoidFunction = -1;
+                if (IsSigmoidFunction) activationMin = 0; else activationMin = -1;
                 for (int i = 0; i < TestingSet.GetLength(0); i++)
                 {
                     SetData(i, false);
                     Forward();
                     error += CheckError();
                     // Input 1 is the time column, rounded to whole hours.
-                    MyWorksheet.Cells[i + 2, 1].Value = Math.Round(NormalizeData(InLayer.Neurons[1].Out, isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue));
-                    MyWorksheet.Cells[i + 2, 2].Value = NormalizeData(OutLayer.Neurons[0].Out, isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
-                    MyWorksheet.Cells[i + 2, 3].Value = NormalizeData(Expected[0], isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
-                    MyWorksheet.Cells[i + 2, 4].Value = NormalizeData(OutLayer.Neurons[1].Out, isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
-                    MyWorksheet.Cells[i + 2, 5].Value = NormalizeData(Expected[1], isSigmoidFunction, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 1].Value = Math.Round(NormalizeData(InLayer.Neurons[1].Out, activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue));
+                    MyWorksheet.Cells[i + 2, 2].Value = NormalizeData(OutLayer.Neurons[0].Out, activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 3].Value = NormalizeData(Expected[0], activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 4].Value = NormalizeData(OutLayer.Neurons[1].Out, activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MyWorksheet.Cells[i + 2, 5].Value = NormalizeData(Expected[1], activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
                 }
                 MyWorksheet.Cells[row, 10].Value = LearningRate;
                 MyWorksheet.Cells[row, 11].Value = TrainingError;

@@ -40,25 +40,25 @@ namespace WineFermentationAITool.LibFiles
 
             Fitness = 0;
             double Mean = 0;
-            // The standard deviation sqrt(2/(fan-in+1)) is passed as the "Variance" argument; with
-            // 8 inputs this gives sqrt(2/9) ≈ 0.471.
-            double Var = Math.Sqrt(2.0 / (N1 + 1.0));
+            // The standard deviation is sqrt(2/(fan-in+1)); with 8 inputs this gives sqrt(2/9) ≈
+            // 0.471.
+            double StdDev = Math.Sqrt(2.0 / (N1 + 1.0));
 
             for (int m = 0; m < N2; m++)
             {
                 for (int n = 0; n < N1; n++)
                 {
-                    W12[m, n] = MathUtils.GetRandGaussianVal(Mean, Var);
+                    W12[m, n] = MathUtils.GetRandGaussianVal(Mean, StdDev);
                 }
                 HBias[m] = 0;
             }
 
-            Var = Math.Sqrt(2.0 / (N2 + 1.0));
+            StdDev = Math.Sqrt(2.0 / (N2 + 1.0));
             for (int m = 0; m < N3; m++)
             {
                 for (int n = 0; n < N2; n++)
                 {
-                    W23[m, n] = MathUtils.GetRandGaussianVal(Mean, Var);
+                    W23[m, n] = MathUtils.GetRandGaussianVal(Mean, StdDev);
                 }
                 OBias[m] = 0;
             }

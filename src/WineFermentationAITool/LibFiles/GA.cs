@@ -188,10 +188,10 @@ namespace WineFermentationAITool.LibFiles
             {
                 // Tournament selection: five random members of the population as it has evolved,
                 // and the best two of them.
-                List<Chromosome> NewList = OrderedPopulation.OrderBy(individual => MathUtils.Rand.Next()).Take(5).ToList();
-                NewList = NewList.OrderBy(o => o.Fitness).ToList();
-                Parent1 = new Chromosome(NewList.First());
-                Parent2 = new Chromosome(NewList.ElementAt(1));
+                List<Chromosome> Tournament = OrderedPopulation.OrderBy(individual => MathUtils.Rand.Next()).Take(5).ToList();
+                Tournament = Tournament.OrderBy(o => o.Fitness).ToList();
+                Parent1 = new Chromosome(Tournament.First());
+                Parent2 = new Chromosome(Tournament.ElementAt(1));
             }
         }
 
@@ -255,8 +255,8 @@ namespace WineFermentationAITool.LibFiles
 
         private void MutateGene(ref double gene, double pMutation, int prevLayer)
         {
-            double flag = MathUtils.GetRandProbability();
-            if (flag < pMutation)
+            double pRand = MathUtils.GetRandProbability();
+            if (pRand < pMutation)
             {
                 // Biases are reset to 0, while weights are redrawn with the same scale used at
                 // creation.

@@ -199,7 +199,7 @@ namespace WineFermentationAITool.LibFiles
         /// </summary>
         private void SetTrainingAndTestingSet()
         {
-            int c = 0, trainingSetRowsNum = 0, testingSetRowsNum = 0, trainingSetRowsSice = 0, testingSetRowsSice = 0;
+            int c = 0, trainingSetRowsNum = 0, testingSetRowsNum = 0, numOfColumns = 0, testingSetOffset = 0;
             int trainingSetOffset = 0;
 
             foreach(var trainSet in IsTrainingSet)
@@ -210,13 +210,13 @@ namespace WineFermentationAITool.LibFiles
                     testingSetRowsNum += DataSets.ElementAt(c).GetLength(0);
 
                 if (c == 0)
-                    trainingSetRowsSice = DataSets.ElementAt(c).GetLength(1);
+                    numOfColumns = DataSets.ElementAt(c).GetLength(1);
 
                 c++;
             }
 
-            TrainingSet = new double[trainingSetRowsNum, trainingSetRowsSice];
-            TestingSet = new double[testingSetRowsNum, trainingSetRowsSice];
+            TrainingSet = new double[trainingSetRowsNum, numOfColumns];
+            TestingSet = new double[testingSetRowsNum, numOfColumns];
 
             c = 0;
             foreach (var trainSet in IsTrainingSet)
@@ -232,10 +232,9 @@ namespace WineFermentationAITool.LibFiles
                     
                 else
                 {
-                    // testingSetRowsSice is reused as the flat element offset into TestingSet.
-                    Array.Copy(DataSets.ElementAt(c), 0, TestingSet, testingSetRowsSice,
+                    Array.Copy(DataSets.ElementAt(c), 0, TestingSet, testingSetOffset,
                         DataSets.ElementAt(c).Length);
-                    testingSetRowsSice += DataSets.ElementAt(c).Length;
+                    testingSetOffset += DataSets.ElementAt(c).Length;
                 }
 
                 c++;
@@ -418,16 +417,16 @@ namespace WineFermentationAITool.LibFiles
         public double[] Predict(double[] inParams)
         {
             var outArray = new double[N3];
-            double oldMin;
+            double activationMin;
             if (IsSigmoidFunction)
-                oldMin = 0;
+                activationMin = 0;
             else
-                oldMin = -1;
+                activationMin = -1;
 
             for (int i = 0;i < N1;i++)
             {
                 inParams[i] = 
-                    MathUtils.NormalizeData(inParams[i], Constants.cMinDataValue, Constants.cMaxDataValue, oldMin, 1);
+                    MathUtils.NormalizeData(inParams[i], Constants.cMinDataValue, Constants.cMaxDataValue, activationMin, 1);
                 InLayer.Neurons[i].Out = inParams[i];
             }
 
@@ -436,7 +435,7 @@ namespace WineFermentationAITool.LibFiles
             {
                 outArray[i] = OutLayer.Neurons[i].Out;
                 outArray[i] = 
-                    MathUtils.NormalizeData(outArray[i], oldMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                    MathUtils.NormalizeData(outArray[i], activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
             }
 
             return outArray;
@@ -467,11 +466,11 @@ namespace WineFermentationAITool.LibFiles
                 ws.Cells[1, 4].Value = "Predicted Substrate";
                 ws.Cells[1, 5].Value = "Expected Substrate";
 
-                int oldMin;
+                int activationMin;
                 if (IsSigmoidFunction)
-                    oldMin = 0;
+                    activationMin = 0;
                 else
-                    oldMin = -1;
+                    activationMin = -1;
 
                 for (int i = 0; i < TestingSet.GetLength(0); i++)
                 {
@@ -482,17 +481,17 @@ namespace WineFermentationAITool.LibFiles
                     // Input column 1 is written as the time value, rounded after rescaling back to
                     // the data range.
                     ws.Cells[i + 2, 1].Value = Math.Round(MathUtils.NormalizeData(
-                        InLayer.Neurons[1].Out, oldMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue));
+                        InLayer.Neurons[1].Out, activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue));
                     
                     ws.Cells[i + 2, 2].Value = MathUtils.NormalizeData(
-                        OutLayer.Neurons[0].Out, oldMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                        OutLayer.Neurons[0].Out, activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
                     ws.Cells[i + 2, 3].Value = MathUtils.NormalizeData(
-                        Expected[0], oldMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                        Expected[0], activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
 
                     ws.Cells[i + 2, 4].Value = MathUtils.NormalizeData(
-                        OutLayer.Neurons[1].Out, oldMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                        OutLayer.Neurons[1].Out, activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
                     ws.Cells[i + 2, 5].Value = MathUtils.NormalizeData(
-                        Expected[1], oldMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
+                        Expected[1], activationMin, 1, Constants.cMinDataValue, Constants.cMaxDataValue);
                 }
 
                 ws.Cells[2, 7].Value = LearningRate;

@@ -191,7 +191,7 @@ namespace WineFermentationAITool.LibFiles
         /// Applies the inertia-weighted velocity update toward the personal and global bests, then
         /// re-evaluates the particle.
         /// </summary>
-        public void getIndividualsFitness(int particleNo)
+        public void MoveParticle(int particleNo)
         {
             for (int i = 0; i < N2; i++)
             {
@@ -248,7 +248,7 @@ namespace WineFermentationAITool.LibFiles
             {
                 for (int c = 0; c < NumOfParticles; c++)
                 {
-                    getIndividualsFitness(c);
+                    MoveParticle(c);
                 }
 
                 Particles = new List<Particle>(ParticlesFitness);

@@ -169,19 +169,19 @@ namespace WineFermentationAITool.Pages.Forms
             string path;
             string fileName = "Results_" + (NN_Model.IsType1 ? "Type1_" : "Type2_") + Convert.ToString(NN_Model.HiddenLayer) + "_" + (NN_Model.IsSigmoid ? "Sigmoid_" : "Tanh_") +
                 Convert.ToString(NN_Model.LearningRate) + "_" + NN_Model.InitType + ".xlsx";
-            string results_D = GetFilesPath(WebHostEnvironment, fileName);
+            string resultsPath = GetFilesPath(WebHostEnvironment, fileName);
             // An existing file is never overwritten: "Results_X.xlsx" becomes "Results_X(1).xlsx",
             // then "(2)", and so on.
-            while (System.IO.File.Exists(results_D))
+            while (System.IO.File.Exists(resultsPath))
             {
                 i++;
                 string[] name = fileName.Split('.');
                 path = string.Join(".", name.Take(name.Length - 1));
                 path = path + "(" + Convert.ToString(i) + ").xlsx";
-                results_D = GetFilesPath(WebHostEnvironment, path);
+                resultsPath = GetFilesPath(WebHostEnvironment, path);
 
             }
-            HttpContext.Session.SetString("FileResults", results_D);
+            HttpContext.Session.SetString("FileResults", resultsPath);
             NeuralNetwork nn = new NeuralNetwork(NN_Model.IsType1, NN_Model.HiddenLayer, NN_Model.LearningRate, NN_Model.IsSigmoid, NN_Model.InitType, NN_Model.MaxEpochs
                 , NN_Model.IsTrainingSet, NN_Model.DataSets);
             
@@ -243,7 +243,7 @@ namespace WineFermentationAITool.Pages.Forms
                 }
             }
 
-            NN_Model.TestingError = nn.TestNetwork(results_D);
+            NN_Model.TestingError = nn.TestNetwork(resultsPath);
             NN_Model.TestingSet = nn.GetTestingSet();
 
         }
