@@ -126,7 +126,6 @@ namespace NN_GA
                 individual.Fitness = GANeuralNetwork.Backpropagation();
                 population.Add(individual);
             }
-            OrderedPopulation = new List<Chromosome>();
             OrderedPopulation = population.OrderBy(o => o.Fitness).ToList();
 
         }

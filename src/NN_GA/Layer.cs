@@ -29,7 +29,7 @@ namespace NN_GA
             for (int i = 0; i < Neurons.Length; i++)
             {
                 for (int j = 0; j < PrevLayerSize; j++)
-                    w[j] = (Wga[i, j]);
+                    w[j] = Wga[i, j];
                 Neurons[i] = new Neuron(PrevLayerSize, w, BiasGa[i]);
             }
 

@@ -96,7 +96,6 @@ namespace NN_GA
 
             // dataSets, when given, needs at least one table per flag in isTrainingSet, because the
             // split below reads the tables by position. Without it, ReadDataFile reads and splits.
-            IsTrainingSet = new bool[4];
             IsTrainingSet = isTrainingSet;
             if (dataSets != null)
             {
@@ -464,7 +463,6 @@ namespace NN_GA
                 x += HidLayer.Neurons[i].Bias;
                 HidLayer.Neurons[i].Out = F(x);
             }
-            x = 0;
             //HidLayer----OutLayer
             for (int i = 0; i < N3; i++)
             {

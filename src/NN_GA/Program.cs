@@ -24,7 +24,7 @@ namespace NN_GA
         public static double GetRandProbability()
         {
             // Returns a value in [0, 1).
-            return Rand.NextDouble() * (1);
+            return Rand.NextDouble();
         }
 
     }

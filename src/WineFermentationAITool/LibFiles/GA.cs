@@ -170,7 +170,6 @@ namespace WineFermentationAITool.LibFiles
             Task.WaitAll(tasks.ToArray());
             tasks.Clear();
 
-            OrderedPopulation = new List<Chromosome>();
             // The ordered list is built from IndividualsFitness, which the tasks fill in turn.
             OrderedPopulation = IndividualsFitness.OrderBy(o => o.Fitness).ToList();
         }

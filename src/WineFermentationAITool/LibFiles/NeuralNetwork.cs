@@ -102,9 +102,7 @@ namespace WineFermentationAITool.LibFiles
                 OutLayer = new Layer(N3, N2, false);
             }
 
-            DataSets = new List<double[,]>();
-            // The list built on the line before is replaced by the caller's reference. Without
-            // data sets, the network has no training and testing split.
+            // Without data sets, the network has no training and testing split.
             DataSets = dataSets;
             IsTrainingSet = isTrainingSet;
 
@@ -311,9 +309,6 @@ namespace WineFermentationAITool.LibFiles
                 HidLayer.Neurons[h].Out = F(sum);
             }
 
-            // Each output neuron resets sum inside its own loop, so this initial reset has no
-            // effect.
-            sum = 0;
             for (int o = 0; o < N3; o++)
             {
                 sum = 0;

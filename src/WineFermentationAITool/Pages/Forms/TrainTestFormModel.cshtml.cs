@@ -52,7 +52,7 @@ namespace WineFermentationAITool.Pages.Forms
             }
 
             String modelString = HttpContext.Session.GetString("NN_Model");
-            NN_Model = modelString == null ? new NeuralNetworkModel() : (NeuralNetworkModel)JsonConvert.DeserializeObject<NeuralNetworkModel>(modelString);
+            NN_Model = modelString == null ? new NeuralNetworkModel() : JsonConvert.DeserializeObject<NeuralNetworkModel>(modelString);
             // Null arrays are filled in so the view can index the flags and list the data sets
             // without null checks.
             if (NN_Model.IsTrainingSet == null)
@@ -123,7 +123,7 @@ namespace WineFermentationAITool.Pages.Forms
             String GA_Model_String = HttpContext.Session.GetString("GA_Model");
             String PSO_Model_String = HttpContext.Session.GetString("PSO_Model");
 
-            NeuralNetworkModel NN_Temp_Model = NN_Model_String == null ? null : (NeuralNetworkModel)JsonConvert.DeserializeObject<NeuralNetworkModel>(NN_Model_String);
+            NeuralNetworkModel NN_Temp_Model = NN_Model_String == null ? null : JsonConvert.DeserializeObject<NeuralNetworkModel>(NN_Model_String);
             GA_Model = GA_Model_String == null ? null : JsonConvert.DeserializeObject<GeneticAlgorithmModel>(GA_Model_String);
             PSO_Model = PSO_Model_String == null ? null : JsonConvert.DeserializeObject<ParticleSwarmOptimizationModel>(PSO_Model_String);
             // The list is cleared so that only sheets from this upload are used.
@@ -219,7 +219,7 @@ namespace WineFermentationAITool.Pages.Forms
                 NN_Model.TrainingError = nn.Backpropagation();
                 // Progress shows the fraction of epochs finished before this one, so it reaches at
                 // most (MaxEpochs-1)/MaxEpochs*100.
-                this.Percentage = (double)j / (double)NN_Model.MaxEpochs * 100;
+                this.Percentage = (double)j / NN_Model.MaxEpochs * 100;
                 HttpContext.Session.SetString("Percentage", Convert.ToString(this.Percentage));
                 j++;
             }
@@ -270,7 +270,7 @@ namespace WineFermentationAITool.Pages.Forms
            
             String modelString = HttpContext.Session.GetString("NN_Model");
 
-            NeuralNetworkModel NN_Modelo = modelString == null ? new NeuralNetworkModel() : (NeuralNetworkModel)JsonConvert.DeserializeObject<NeuralNetworkModel>(modelString);
+            NeuralNetworkModel NN_Modelo = modelString == null ? new NeuralNetworkModel() : JsonConvert.DeserializeObject<NeuralNetworkModel>(modelString);
             NN_Modelo.IsTrainingSet = NN_Model.IsTrainingSet;
             NN_Modelo.DataSets = NN_Model.DataSets;
 
